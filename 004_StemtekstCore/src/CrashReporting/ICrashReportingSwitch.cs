@@ -1,0 +1,6 @@
+namespace Stemtekst.Core.CrashReporting;
+
+public interface ICrashReportingSwitch
+{
+    bool IsEnabled { get; }
+}
