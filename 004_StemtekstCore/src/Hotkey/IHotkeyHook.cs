@@ -11,6 +11,11 @@ public enum HotkeyAction
 public sealed class HotkeyEventArgs(HotkeyAction action, long timestampMs, long stopwatchTicks) : EventArgs
 {
     public HotkeyAction Action { get; } = action;
+
+    /// <summary>When the key moved, on the input stream's millisecond clock.</summary>
+    public long TimestampMs { get; } = timestampMs;
+
+    public long StopwatchTicks { get; } = stopwatchTicks;
 }
 
 /// <summary>Raw key chords for the settings window's rebind mode.</summary>
