@@ -43,6 +43,12 @@ public sealed class GoogleOAuthClient : IOAuthClient
         using JsonDocument json = Parse(body);
         string? error = Text(json, "error");
         string? access = Text(json, "access_token");
+        if (error is null && (int)response.StatusCode >= 500)
+        {
+            // A provider fault is no refusal: it must not sign the user out, so it fails as HTTP.
+            response.EnsureSuccessStatusCode();
+        }
+
         if (!response.IsSuccessStatusCode || error is not null || access is null)
         {
             throw new OAuthException(error ?? $"http_{(int)response.StatusCode}");
