@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.FileProviders;
 
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
@@ -20,6 +21,18 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]))
 
 var app = builder.Build();
 app.UseWebSockets();
+
+// The update feed: the files of the folder given by --updates, such as the output of `vpk pack`.
+if (builder.Configuration["updates"] is { Length: > 0 } updates)
+{
+    app.UseStaticFiles(new StaticFileOptions
+    {
+        FileProvider = new PhysicalFileProvider(Path.GetFullPath(updates)),
+        RequestPath = "/updates",
+        // Feed files (releases.*.json, RELEASES, .nupkg) have no registered content type.
+        ServeUnknownFileTypes = true,
+    });
+}
 
 var codes = new ConcurrentDictionary<string, (string Challenge, string RedirectUri)>();
 var refreshTokens = new ConcurrentDictionary<string, bool>();

@@ -56,6 +56,12 @@ internal static class SerilogBootstrap
             {
                 SentrySdk.CaptureMessage(logEvent.RenderMessage(), level);
             }
+
+            // A Fatal event comes just before the process ends, which would drop the queued report.
+            if (level == SentryLevel.Fatal)
+            {
+                SentrySdk.Flush(TimeSpan.FromSeconds(2));
+            }
         }
     }
 }
