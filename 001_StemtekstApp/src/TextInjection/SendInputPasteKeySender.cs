@@ -11,9 +11,17 @@ internal sealed class SendInputPasteKeySender(ILogger<SendInputPasteKeySender> l
     private const uint KEYEVENTF_KEYUP = 0x0002;
     private const ushort VK_CONTROL = 0x11;
     private const ushort VK_V = 0x56;
+    private static readonly ushort[] HeldModifiers = [0x5B, 0x5C, 0x12, 0x10]; // both Win keys, Alt, Shift
 
     public void SendPaste()
     {
+        // The hotkey's release fires on its first key-up; a Win, Alt or Shift still held would turn
+        // Ctrl+V into another shortcut.
+        for (var waited = 0; waited < 500 && HeldModifiers.Any(vk => GetAsyncKeyState(vk) < 0); waited += 10)
+        {
+            Thread.Sleep(10);
+        }
+
         Input[] inputs =
         [
             Key(VK_CONTROL, 0),
@@ -32,6 +40,9 @@ internal sealed class SendInputPasteKeySender(ILogger<SendInputPasteKeySender> l
 
     private static Input Key(ushort vk, uint flags) =>
         new() { Type = INPUT_KEYBOARD, U = new InputUnion { Keyboard = new KeybdInput { WVk = vk, DwFlags = flags } } };
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    private static extern short GetAsyncKeyState(int vKey);
 
     [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
     private static extern uint SendInput(uint nInputs, Input[] pInputs, int cbSize);

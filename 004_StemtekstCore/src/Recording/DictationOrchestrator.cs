@@ -10,8 +10,8 @@ using Stemtekst.Core.Transcribe;
 namespace Stemtekst.Core.Recording;
 
 /// <summary>
-/// One dictation at a time: the press primes the microphone at once (its pre-roll keeps the first
-/// words), the account and server are reached in the background, and the release ends the audio
+/// One dictation at a time: the press primes the microphone at once, off the hook's thread (its
+/// pre-roll keeps the first words), the account and server are reached in the background, and the release ends the audio
 /// and pastes the transcript.
 /// </summary>
 public sealed class DictationOrchestrator(
@@ -71,26 +71,34 @@ public sealed class DictationOrchestrator(
                 return;
             }
 
-            current = this.session = new Session(e.Action, captures.Create(), time.GetTimestamp());
+            current = this.session = new Session(e.Action, time.GetTimestamp());
         }
 
+        // Off the hook thread: opening the device is slow, and a slow hook callback makes Windows
+        // drop the hook. The pre-roll still keeps what was said before the device was up.
+        _ = Task.Run(() => this.StartAsync(current));
+    }
+
+    private async Task StartAsync(Session s)
+    {
         try
         {
-            current.Capture.Prime();
+            s.Capture = captures.Create();
+            s.Capture.Prime();
         }
         catch (Exception ex)
         {
             log.LogWarning(ex, "Microphone could not be primed");
             bubble.ShowNotice(new BubbleNotice(MicrophoneText));
-            _ = this.EndAsync(current, null);
+            await this.EndAsync(s, null).ConfigureAwait(false);
             return;
         }
 
+        // The badge first: the bubble places itself from its size when it is shown.
+        bubble.SetTranslating(s.Action == HotkeyAction.Translate);
         bubble.SetState(BubbleState.Recording);
-        bubble.SetTranslating(e.Action == HotkeyAction.Translate);
-        current.Capture.LevelSampled += (_, level) => bubble.SetAudioLevel(level.Level);
-        // Off the hook thread: a slow hook callback makes Windows drop the hook.
-        _ = Task.Run(() => this.RunAsync(current));
+        s.Capture.LevelSampled += (_, level) => bubble.SetAudioLevel(level.Level);
+        await this.RunAsync(s).ConfigureAwait(false);
     }
 
     private void OnReleased(object? sender, HotkeyEventArgs e)
@@ -206,7 +214,10 @@ public sealed class DictationOrchestrator(
                 await socket.DisposeAsync().ConfigureAwait(false);
             }
 
-            await s.Capture.DisposeAsync().ConfigureAwait(false);
+            if (s.Capture is not null)
+            {
+                await s.Capture.DisposeAsync().ConfigureAwait(false);
+            }
         }
         catch (Exception ex)
         {
@@ -222,11 +233,12 @@ public sealed class DictationOrchestrator(
         }
     }
 
-    private sealed class Session(HotkeyAction action, IAudioCapture capture, long pressedAt)
+    private sealed class Session(HotkeyAction action, long pressedAt)
     {
         public HotkeyAction Action { get; } = action;
 
-        public IAudioCapture Capture { get; } = capture;
+        // Set on the pool thread before anything reads it; null only when Create failed.
+        public IAudioCapture Capture { get; set; } = null!;
 
         public long PressedAt { get; } = pressedAt;
 

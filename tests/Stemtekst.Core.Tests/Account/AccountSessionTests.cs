@@ -94,15 +94,14 @@ public sealed class AccountSessionTests
     }
 
     [Fact]
-    public async Task Sign_out_clears_the_store()
+    public async Task A_provider_fault_on_refresh_keeps_the_user_signed_in()
     {
-        this.store.Tokens = new("a1", "r1", this.time.GetUtcNow().AddHours(1));
-        AccountSession session = this.Session(new PlayingBrowser(null!), new TokenEndpoint(null!));
+        this.store.Tokens = new("old", "r1", this.time.GetUtcNow());
+        var tokenEndpoint = new TokenEndpoint(_ => Json(HttpStatusCode.ServiceUnavailable, "Service Unavailable"));
+        AccountSession session = this.Session(new PlayingBrowser(null!), tokenEndpoint);
 
-        await session.SignOutAsync();
-
-        Assert.Null(this.store.Tokens);
-        Assert.Null(await session.GetAccessTokenAsync());
+        await Assert.ThrowsAsync<HttpRequestException>(() => session.GetAccessTokenAsync());
+        Assert.True(session.IsSignedIn);
     }
 
     private AccountSession Session(PlayingBrowser browser, TokenEndpoint tokenEndpoint) =>

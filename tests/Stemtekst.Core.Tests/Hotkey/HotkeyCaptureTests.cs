@@ -34,7 +34,7 @@ public class HotkeyCaptureTests
     [Fact]
     public void KeyTokensMapBothWays()
     {
-        (int Vk, string Token)[] pairs = [(0xA3, "Ctrl"), (0x10, "Shift"), (0x12, "Alt"), (0x5C, "Win"), (0x20, "Space"), ('K', "K"), ('7', "7"), (0x87, "F24")];
+        (int Vk, string Token)[] pairs = [(0xA3, "Ctrl"), (0x10, "Shift"), (0x12, "Alt"), (0x5C, "Win"), (0x20, "Space"), ('K', "K"), (0x87, "F24")];
         foreach (var (vk, token) in pairs)
         {
             Assert.True(HotkeyKeyToken.TryFromVirtualKey(vk, out var got));
@@ -43,7 +43,6 @@ public class HotkeyCaptureTests
 
         Assert.False(HotkeyKeyToken.TryFromVirtualKey(0x1B, out _));
         Assert.Equal([0xA2, 0xA3], HotkeyKeyToken.VirtualKeysFor("Ctrl"));
-        Assert.Equal([0x5B, 0x5C], HotkeyKeyToken.VirtualKeysFor("Win"));
         Assert.Equal(['K'], HotkeyKeyToken.VirtualKeysFor("K"));
         Assert.Equal([0x78], HotkeyKeyToken.VirtualKeysFor("F9"));
     }

@@ -15,18 +15,24 @@ public class SystemLifecycleResponderTests
         var orchestrator = DispatchProxy.Create<IDictationOrchestrator, Recorder>();
         var responder = new SystemLifecycleResponder(hook, orchestrator, NullLogger<SystemLifecycleResponder>.Instance);
 
-        responder.OnSuspending();
-        responder.OnSessionLocked();
-        responder.OnResumed();
-        responder.OnSessionUnlocked();
+        // One log for both, so each call's single effect is seen on its own.
+        List<string> calls = ((Recorder)(object)hook).Calls = ((Recorder)(object)orchestrator).Calls;
 
-        Assert.Equal(["Cancel", "Cancel"], ((Recorder)(object)orchestrator).Calls);
-        Assert.Equal(["RequestReinstall", "RequestReinstall"], ((Recorder)(object)hook).Calls);
+        foreach (var (call, expected) in new (Action, string)[]
+        {
+            (responder.OnSuspending, "Cancel"), (responder.OnSessionLocked, "Cancel"),
+            (responder.OnResumed, "RequestReinstall"), (responder.OnSessionUnlocked, "RequestReinstall"),
+        })
+        {
+            call();
+            Assert.Equal(expected, calls.Single());
+            calls.Clear();
+        }
     }
 
     public class Recorder : DispatchProxy
     {
-        public List<string> Calls { get; } = [];
+        public List<string> Calls { get; set; } = [];
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {

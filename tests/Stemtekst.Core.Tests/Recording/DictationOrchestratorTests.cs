@@ -19,6 +19,8 @@ public sealed class DictationOrchestratorTests : IHotkeyHook, IAudioCaptureFacto
     private readonly DictationOrchestrator orchestrator;
     private readonly ConcurrentQueue<string> log = new();
     private readonly Channel<string> ended = Channel.CreateUnbounded<string>();
+    private readonly TaskCompletionSource askedForToken = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly ManualResetEventSlim primed = new(true);
     private TaskCompletionSource<string?> token = new();
     private FakeCapture? capture;
     private bool refuseToken;
@@ -40,6 +42,7 @@ public sealed class DictationOrchestratorTests : IHotkeyHook, IAudioCaptureFacto
     {
         this.token = new();
         this.Press(HotkeyAction.Dictate);
+        await this.askedForToken.Task.WaitAsync(TimeSpan.FromSeconds(5));
         this.capture!.Level(0.5f);
         this.capture.Channel.Writer.TryWrite(new AudioChunk([1, 2], 7, 0));
         this.token.SetResult("tok");
@@ -47,9 +50,20 @@ public sealed class DictationOrchestratorTests : IHotkeyHook, IAudioCaptureFacto
 
         Assert.Equal("Pasted", await this.EndedAsync());
         Assert.Equal(
-            ["state Recording", "translating False", "level 0.5", "connect tok False", "send 7", "stop", "state Transcribing",
+            ["translating False", "state Recording", "level 0.5", "connect tok False", "send 7", "stop", "state Transcribing",
              "finish", "state Hidden", "inject Hei", "history Dictate Hei", "socket closed", "capture closed"],
             this.log);
+    }
+
+    [Fact]
+    public async Task A_press_returns_while_the_microphone_opens_and_the_dictation_completes_after()
+    {
+        this.primed.Reset();
+        Assert.True(Task.Run(() => this.Press(HotkeyAction.Dictate)).Wait(TimeSpan.FromSeconds(2)));
+        this.Release(HotkeyAction.Dictate);
+        this.primed.Set();
+
+        Assert.Equal("Pasted", await this.EndedAsync());
     }
 
     [Fact]
@@ -128,13 +142,18 @@ public sealed class DictationOrchestratorTests : IHotkeyHook, IAudioCaptureFacto
         return Task.FromResult(result);
     }
 
-    public Task<string?> GetAccessTokenAsync(CancellationToken ct = default) => this.token.Task;
+    public Task<string?> GetAccessTokenAsync(CancellationToken ct = default)
+    {
+        this.askedForToken.TrySetResult();
+        return this.token.Task;
+    }
+
     public Task<IDictationSocket> ConnectAsync(string accessToken, bool translate, CancellationToken ct) =>
         this.refuseToken ? throw new DictationUnauthorizedException("401") : this.Logged<IDictationSocket>($"connect {accessToken} {translate}", this);
     public Task SendAsync(AudioChunk chunk, CancellationToken ct) => this.Logged($"send {chunk.SequenceIndex}", 0);
     public Task<string> FinishAsync(CancellationToken ct) => this.Logged("finish", "Hei");
     public ValueTask DisposeAsync() => new(this.Logged("socket closed", 0));
-    public IAudioCapture Create() => this.capture = new FakeCapture(this.log);
+    public IAudioCapture Create() => this.capture = new FakeCapture(this.log, this.primed);
     public Task<TextInjectionOutcome> InjectAsync(string text, CancellationToken ct) => this.Logged("inject " + text, TextInjectionOutcome.Pasted);
     public void Append(TranscriptEntry entry) => this.log.Enqueue($"history {entry.Action} {entry.Text}");
     public void Record(RecordingDiagnostics diagnostics) => this.ended.Writer.TryWrite(diagnostics.Outcome);
@@ -160,14 +179,14 @@ public sealed class DictationOrchestratorTests : IHotkeyHook, IAudioCaptureFacto
     public void SetBindings(HotkeyBinding dictate, HotkeyBinding translate) { }
     public void RequestReinstall() { }
 
-    private sealed class FakeCapture(ConcurrentQueue<string> log) : IAudioCapture
+    private sealed class FakeCapture(ConcurrentQueue<string> log, ManualResetEventSlim primed) : IAudioCapture
     {
         public Channel<AudioChunk> Channel { get; } = System.Threading.Channels.Channel.CreateUnbounded<AudioChunk>();
         public ChannelReader<AudioChunk> Chunks => this.Channel.Reader;
         public event EventHandler<AudioCaptureFaultEventArgs>? Faulted { add { } remove { } }
         public event EventHandler<AudioLevelEventArgs>? LevelSampled;
         public void Level(float level) => this.LevelSampled?.Invoke(this, new(level));
-        public void Prime() { }
+        public void Prime() => primed.Wait();
         public void Begin() { }
         public Task StopAsync(CancellationToken ct = default) { log.Enqueue("stop"); this.Channel.Writer.TryComplete(); return Task.CompletedTask; }
         public ValueTask DisposeAsync() { log.Enqueue("capture closed"); return default; }

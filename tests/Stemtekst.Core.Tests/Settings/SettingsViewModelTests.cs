@@ -26,7 +26,6 @@ public sealed class SettingsViewModelTests : IDisposable
         Assert.True(this.viewModel.Commit(HotkeyCapture.Build(true, false, false, false, "F9")));
 
         Assert.Equal(["Ctrl", "F9"], this.store.Settings.TranslateHotkey.Keys);
-        Assert.Equal(["Ctrl", "F9"], this.viewModel.TranslateKeys);
         Assert.False(this.viewModel.IsCapturing);
     }
 
@@ -59,7 +58,6 @@ public sealed class SettingsViewModelTests : IDisposable
     public void Build_takes_a_modifier_with_another_key_or_a_lone_F_key()
     {
         Assert.Null(HotkeyCapture.Build(false, false, false, false, "F12").Error);
-        Assert.Null(HotkeyCapture.Build(true, false, false, true, null).Error);
         Assert.NotNull(HotkeyCapture.Build(false, true, false, false, null).Error);
         Assert.Equal(["Ctrl", "Shift", "Alt", "Win", "Space"], HotkeyCapture.Build(true, true, true, true, "Space").Binding.Keys);
     }

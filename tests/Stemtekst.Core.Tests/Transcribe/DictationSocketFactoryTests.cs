@@ -74,15 +74,17 @@ public sealed class DictationSocketFactoryTests : IDisposable
     }
 
     [Fact]
-    public async Task A_refused_token_throws_unauthorized()
+    public async Task A_dictation_asks_for_dictate_mode_and_a_refused_token_throws_unauthorized()
     {
-        _ = Task.Run(async () =>
+        var server = Task.Run(async () =>
         {
             var context = await this.listener.GetContextAsync();
             context.Response.StatusCode = 401;
             context.Response.Close();
+            return context.Request.Url!.Query;
         });
 
         await Assert.ThrowsAsync<DictationUnauthorizedException>(() => this.factory.ConnectAsync("old", false, default));
+        Assert.Equal("?mode=dictate", await server);
     }
 }
