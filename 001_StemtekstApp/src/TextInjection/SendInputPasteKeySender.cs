@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
+using Stemtekst.Core.Hotkey;
 using Stemtekst.Core.TextInjection;
 
 namespace Stemtekst.App.TextInjection;
@@ -11,7 +12,7 @@ internal sealed class SendInputPasteKeySender(ILogger<SendInputPasteKeySender> l
     private const uint KEYEVENTF_KEYUP = 0x0002;
     private const ushort VK_CONTROL = 0x11;
     private const ushort VK_V = 0x56;
-    private static readonly ushort[] HeldModifiers = [0x5B, 0x5C, 0x12, 0x10]; // both Win keys, Alt, Shift
+    private static readonly int[] HeldModifiers = [.. new[] { "Win", "Alt", "Shift" }.SelectMany(HotkeyKeyToken.VirtualKeysFor)];
 
     public void SendPaste()
     {

@@ -11,8 +11,8 @@ namespace Stemtekst.Core.Recording;
 
 /// <summary>
 /// One dictation at a time: the press primes the microphone at once, off the hook's thread (its
-/// pre-roll keeps the first words), the account and server are reached in the background, and the release ends the audio
-/// and pastes the transcript.
+/// pre-roll keeps the first words), the account and server are reached in the background, and the
+/// release ends the audio and pastes the transcript.
 /// </summary>
 public sealed class DictationOrchestrator(
     IHotkeyHook hook,
