@@ -160,13 +160,14 @@ internal sealed class WindowsClipboardScribe(ILogger<WindowsClipboardScribe> log
             }
 
             // Take a private copy so the source clipboard owner is free to
-            // free its own bitmap once the user keeps interacting.
+            // free its own bitmap once the user keeps interacting. No flags, since
+            // LR_COPYRETURNORG would hand back the clipboard's own bitmap.
             var copy = ClipboardNativeMethods.CopyImage(
                 source,
                 ClipboardNativeMethods.IMAGE_BITMAP,
                 width: 0,
                 height: 0,
-                flags: ClipboardNativeMethods.LR_COPYRETURNORG);
+                flags: 0);
             if (copy == IntPtr.Zero)
             {
                 return CapturedFormat.ForSkipped(formatId, name, "copy_failed");
