@@ -112,6 +112,9 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
         // Only the first caller proceeds. A failed install clears the flag again so Start can be
         // retried.
         if (Interlocked.CompareExchange(ref startedFlag, 1, 0) != 0) return;
+        // A retry waits on its own install, not on the signal or error an earlier attempt left.
+        installed.Reset();
+        installError = null;
         var thread = new Thread(RunHookThread) { IsBackground = true, Name = "Stemtekst.HotkeyHook" };
         // A low-level keyboard hook is called on the thread that installed it, and only while that
         // thread pumps messages, so a dedicated thread owns both.
@@ -120,9 +123,11 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
         thread.Start();
 
         // Blocks for up to 2000 ms until the hook thread has set either hookHandle or
-        // installError; installed is set on every exit path of that install.
+        // installError; installed is set on every exit path of an install still owned here.
         if (!installed.Wait(InstallTimeoutMs))
         {
+            // The thread is disowned, so an install that finishes late is undone rather than kept.
+            using (lifecycleGate.EnterScope()) { hookThread = null; }
             Volatile.Write(ref startedFlag, 0);
             throw new InvalidOperationException("Tidsavbrudd ved installasjon av tastaturkrok.");
         }
@@ -324,7 +329,6 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
         using (lifecycleGate.EnterScope())
         {
             thread = hookThread;
-            tid = hookThreadId;
         }
 
         if (thread is null)
@@ -339,6 +343,7 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
         {
             logger.LogWarning("hotkey.dispose_install_wait_timeout");
         }
+        using (lifecycleGate.EnterScope()) { tid = hookThreadId; }
 
         if (tid != 0)
         {
@@ -388,6 +393,15 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
             installError = new Win32Exception(Marshal.GetLastWin32Error());
             installed.Set();
             return;
+        }
+
+        using (lifecycleGate.EnterScope())
+        {
+            if (hookThread != Thread.CurrentThread)
+            {
+                HotkeyNativeMethods.UnhookWindowsHookEx(handle);
+                return;
+            }
         }
 
         hookHandle = handle;
@@ -488,12 +502,14 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
         }
 
         var update = matcher.Observe(token, isDown);
+        // The event's own 32-bit input time wraps, so its age is taken from TickCount64, the clock
+        // the sweep and reinstall paths stamp with; subscribers still see when the key moved.
+        long nowMs = Environment.TickCount64;
+        long eventMs = nowMs - unchecked((uint)nowMs - data.Time);
         if (update.Released is { } releasedAction)
         {
             logger.LogInformation("hotkey.chord_released action={Action}", releasedAction);
-            // Uses the event's own timestamp from the input stream, not the current tick, so
-            // subscribers see when the key actually moved.
-            RaiseReleased(new HotkeyEventArgs(releasedAction, (long)data.Time, Stopwatch.GetTimestamp()));
+            RaiseReleased(new HotkeyEventArgs(releasedAction, eventMs, Stopwatch.GetTimestamp()));
         }
         if (update.Pressed is { } pressedAction)
         {
@@ -504,7 +520,7 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
             {
                 maskArmed = true;
             }
-            RaisePressed(new HotkeyEventArgs(pressedAction, (long)data.Time, Stopwatch.GetTimestamp()));
+            RaisePressed(new HotkeyEventArgs(pressedAction, eventMs, Stopwatch.GetTimestamp()));
         }
 
         // Disarm only on the chord-defining terminator (Win/Alt release) so partial Win/Alt released elsewhere doesn't strand state.
@@ -545,10 +561,11 @@ public sealed class LowLevelKeyboardHook : IHotkeyHook, IDisposable, IHotkeyCapt
             else
             {
                 captureStartedTickMs = Environment.TickCount64;
-                // Escape cancels recording and is swallowed; it never reaches the session as a
+                // Escape ends recording and is swallowed; it never reaches the session as a
                 // possible binding key.
                 if (vkCode == VkEscape)
                 {
+                    capturing = false;
                     snapshot = captureSession.Cancel();
                     publishSnapshot = true;
                     handling = CaptureHandling.Suppress;

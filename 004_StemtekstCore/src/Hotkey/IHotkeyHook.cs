@@ -12,7 +12,7 @@ public sealed class HotkeyEventArgs(HotkeyAction action, long timestampMs, long 
 {
     public HotkeyAction Action { get; } = action;
 
-    /// <summary>When the key moved, on the input stream's millisecond clock.</summary>
+    /// <summary>When the key moved, on <see cref="Environment.TickCount64"/>'s millisecond clock.</summary>
     public long TimestampMs { get; } = timestampMs;
 
     public long StopwatchTicks { get; } = stopwatchTicks;
