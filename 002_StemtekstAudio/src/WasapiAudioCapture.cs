@@ -239,6 +239,13 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable
             catch (OperationCanceledException ex)
             {
                 logger.LogInformation(ex, "audio.stop_awaiter_canceled");
+                // The consumer still reads the provider, so it is cancelled and awaited before the
+                // pipeline below is disposed.
+                if (consumerCts != null)
+                {
+                    await consumerCts.CancelAsync().ConfigureAwait(false);
+                }
+                await awaiter.ConfigureAwait(false);
             }
         }
 
@@ -296,7 +303,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable
         };
 
         ISampleProvider chain = sourceBuffer.ToSampleProvider();
-        if (capturedFormat.Channels > 1)
+        if (capturedFormat.Channels == 2)
         {
             // The two channels are averaged at half volume each, so a full-scale stereo signal
             // stays within range when mixed to mono.
@@ -305,6 +312,11 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable
                 LeftVolume = 0.5f,
                 RightVolume = 0.5f
             };
+        }
+        else if (capturedFormat.Channels > 2)
+        {
+            // The stereo mixer rejects wider formats, so a mic array keeps only its first channel.
+            chain = new MultiplexingSampleProvider([chain], 1);
         }
 
         // The resampler is skipped when the device already runs at 16 kHz.
